@@ -40,14 +40,14 @@ namespace GallaTor.Data.PostgreSql {
 
         /// <summary>
         /// Keys are matched case-sensitively and exactly as this class writes them; unknown keys
-        /// and pairs without '=' are ignored, and a value holding '=' is cut at the first one, so
-        /// such a password comes back truncated.
+        /// and pairs without '=' are ignored, and each pair is split at its first '=' only, so a
+        /// value holding '=' comes back whole.
         /// </summary>
         public static PostgreSqlConnectionString Parse(string cnxString) {
             PostgreSqlDBSettings dBSettings = new PostgreSqlDBSettings();
             string[] sCnxCouples = cnxString.Split(";".ToCharArray());
             for(int i = 0; i <= sCnxCouples.Length - 1; i++) {
-                string[] sCouple = sCnxCouples[i].Split("=".ToCharArray());
+                string[] sCouple = sCnxCouples[i].Split("=".ToCharArray(), 2);
                 switch(sCouple[0]) {
                     case "Server":
                         dBSettings.Server = sCouple[1];
