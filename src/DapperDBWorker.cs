@@ -26,15 +26,12 @@ namespace GallaTor.Data.Common {
 
         protected DapperDBWorker(DatabaseType databaseType, DbConnectionString cnx, IServiceProvider serviceProvider, int defaultTimeOut, string schema) {
             ArgumentNullException.ThrowIfNull(cnx, nameof(cnx));
-            DatabaseType = databaseType;
             ConnectionString = cnx;
             DefaultTimeOut = defaultTimeOut;
             Schema = schema;
             ILoggerFactory loggerFactory = serviceProvider?.GetService(typeof(ILoggerFactory)) as ILoggerFactory;
             logger = loggerFactory?.CreateLogger(GetType().FullName);
         }
-
-        public DatabaseType DatabaseType { get; }
 
         public string DatabaseName {
             get { return ConnectionString.DatabaseName; }

@@ -1,5 +1,3 @@
-using System;
-
 using GallaTor.Data.Common;
 
 namespace GallaTor.Data {
