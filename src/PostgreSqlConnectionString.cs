@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace GallaTor.Data.PostgreSql {
     /// <summary>
@@ -40,14 +41,20 @@ namespace GallaTor.Data.PostgreSql {
 
         /// <summary>
         /// Keys are matched case-sensitively and exactly as this class writes them; unknown keys
-        /// and pairs without '=' are ignored, and each pair is split at its first '=' only, so a
-        /// value holding '=' comes back whole.
+        /// and pairs without '=' are ignored, each pair is split at its first '=' only, and a value
+        /// written between double quotes comes back whole, with its doubled quotes made single.
         /// </summary>
         public static PostgreSqlConnectionString Parse(string cnxString) {
             PostgreSqlDBSettings dBSettings = new PostgreSqlDBSettings();
-            string[] sCnxCouples = cnxString.Split(";".ToCharArray());
+            string[] sCnxCouples = Regex.Split(cnxString, ";(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
             for(int i = 0; i <= sCnxCouples.Length - 1; i++) {
                 string[] sCouple = sCnxCouples[i].Split("=".ToCharArray(), 2);
+                if(sCouple.Length < 2) {
+                    continue;
+                }
+                if(sCouple[1].Length > 1 && sCouple[1][0] == '"') {
+                    sCouple[1] = sCouple[1][1..^1].Replace("\"\"", "\"");
+                }
                 switch(sCouple[0]) {
                     case "Server":
                         dBSettings.Server = sCouple[1];
@@ -85,6 +92,8 @@ namespace GallaTor.Data.PostgreSql {
                 sUser = "********";
                 sPwd = "********";
             }
+            sUser = QuoteValue(sUser);
+            sPwd = QuoteValue(sPwd);
             string sSslMode = ProcessSslMode(sslMode);
             // Null and empty both drop the Database key, e.g. "Server=h;Port=5432;User
             // Id=u;Password=p;SSL Mode=prefer".
@@ -93,6 +102,17 @@ namespace GallaTor.Data.PostgreSql {
             } else {
                 return $"Server={sServeur};Port={sPort};User Id={sUser};Password={sPwd};SSL Mode={sSslMode}";
             }
+        }
+
+        /// <summary>
+        /// A value holding ';', a quote or outer spaces is written between double quotes, its
+        /// own double quotes doubled, so Npgsql and Parse read it whole.
+        /// </summary>
+        private static string QuoteValue(string sValue) {
+            if(string.IsNullOrEmpty(sValue) || (sValue.IndexOfAny(";\"'".ToCharArray()) < 0 && sValue.Trim() == sValue)) {
+                return sValue;
+            }
+            return $"\"{sValue.Replace("\"", "\"\"")}\"";
         }
 
         private static SslMode ProcessSslMode(string sslMode) {

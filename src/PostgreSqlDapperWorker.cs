@@ -51,14 +51,14 @@ namespace GallaTor.Data.PostgreSql {
         #endregion
 
         /// <summary>
-        /// Creates the database named by the connection string, connected to the server default
-        /// database; a database that already exists gives PostgreSQL's own error.
+        /// Creates the database named by the connection string, connected to the postgres
+        /// maintenance database; a database that already exists gives PostgreSQL's own error.
         /// </summary>
         public async Task CreateDatabaseAsync(CancellationToken cancellationToken = default) {
             PostgreSqlConnectionString cnx = (PostgreSqlConnectionString)ConnectionString;
             IDbConnection dbCnx = null;
             try {
-                dbCnx = await CreateDbConnectionAsync(PostgreSqlConnectionString.BuildConnectionString(cnx.DBServerName, cnx.DBServerPort, cnx.DBUser, cnx.DBPassword, cnx.SslMode, string.Empty), cancellationToken);
+                dbCnx = await CreateDbConnectionAsync(PostgreSqlConnectionString.BuildConnectionString(cnx.DBServerName, cnx.DBServerPort, cnx.DBUser, cnx.DBPassword, cnx.SslMode, "postgres"), cancellationToken);
                 // A name cannot be a parameter: it is quoted as an identifier instead.
                 await SqlMapper.ExecuteAsync(dbCnx, new CommandDefinition($"CREATE DATABASE \"{DatabaseName.Replace("\"", "\"\"")}\";", cancellationToken: cancellationToken));
             }

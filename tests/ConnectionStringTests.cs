@@ -17,11 +17,12 @@ namespace GallaTor.Data.PostgreSql.Tests {
 
         [Fact]
         public void Parse_GivesTheTextBack_PlainOrMasked() {
-            string sCnxString = PostgreSqlConnectionString.BuildConnectionString("127.0.0.1", 5432, "app", "pa=ss", SslMode.Require, "shop");
+            string sCnxString = PostgreSqlConnectionString.BuildConnectionString("127.0.0.1", 5432, "app", "pa=s;s\"", SslMode.Require, "shop");
 
             PostgreSqlConnectionString cnx = PostgreSqlConnectionString.Parse(sCnxString);
 
-            Assert.Equal("pa=ss", cnx.DBPassword);
+            Assert.Equal("pa=s;s\"", cnx.DBPassword);
+            Assert.Equal("pa=s;s\"", new NpgsqlConnectionStringBuilder(sCnxString).Password);
             Assert.Equal(sCnxString, cnx.GetConnectionString());
             Assert.Equal("Server=127.0.0.1;Port=5432;User Id=********;Password=********;Database=shop;SSL Mode=require", cnx.GetConnectionString(true));
         }

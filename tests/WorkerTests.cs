@@ -131,14 +131,19 @@ namespace GallaTor.Data.PostgreSql.Tests {
 
         [Fact]
         public async Task CreateDatabaseAsync_CreatesTheWorkersDatabaseOnce() {
-            TestWorker worker = Worker(TestWorker.Settings($"gallator_{Guid.NewGuid():N}"));
+            string sName = $"gallator_{Guid.NewGuid():N}";
+            using NpgsqlConnection admin = new NpgsqlConnection(new PostgreSqlConnectionString(TestWorker.Settings()).GetConnectionString());
+            await admin.ExecuteAsync($"CREATE ROLE {sName} LOGIN CREATEDB PASSWORD 'pa;ss';");
+            PostgreSqlDBSettings settings = TestWorker.Settings(sName);
+            settings.User = sName;
+            settings.Password = "pa;ss";
+            TestWorker worker = Worker(settings);
 
             await worker.CreateDatabaseAsync();
 
             Assert.Empty(await worker.GetTableNamesAsync("public"));
             Assert.Equal("42P04", (await Assert.ThrowsAsync<PostgresException>(() => worker.CreateDatabaseAsync())).SqlState);
-            using NpgsqlConnection admin = new NpgsqlConnection(new PostgreSqlConnectionString(TestWorker.Settings()).GetConnectionString());
-            await admin.ExecuteAsync($"DROP DATABASE \"{worker.DatabaseName}\" WITH (FORCE);");
+            await admin.ExecuteAsync($"DROP DATABASE {sName} WITH (FORCE); DROP ROLE {sName};");
         }
     }
 }
