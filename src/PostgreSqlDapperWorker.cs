@@ -11,12 +11,8 @@ using GallaTor.Data.Configuration;
 using GallaTor.Extensions;
 using GallaTor.Monitoring;
 
-using AConnection = Npgsql.NpgsqlConnection;
-using ACommand = Npgsql.NpgsqlCommand;
-using ATransaction = Npgsql.NpgsqlTransaction;
-using AParameter = Npgsql.NpgsqlParameter;
-using AException = Npgsql.NpgsqlException;
 using Dapper;
+using Npgsql;
 
 namespace GallaTor.Data.PostgreSql {
     /// <summary>
@@ -105,11 +101,11 @@ namespace GallaTor.Data.PostgreSql {
 
         protected override IDbConnection CreateDbConnection(string cnxString) {
             CheckDBAvailability();
-            return new AConnection(cnxString);
+            return new NpgsqlConnection(cnxString);
         }
         protected override async Task<IDbConnection> CreateDbConnectionAsync(string cnxString, CancellationToken cancellationToken = default) {
             await CheckDBAvailabilityAsync(cancellationToken);
-            return new AConnection(cnxString);
+            return new NpgsqlConnection(cnxString);
         }
 
         /// <summary>
@@ -118,9 +114,9 @@ namespace GallaTor.Data.PostgreSql {
         /// </summary>
         [System.CLSCompliant(false)]
         protected override DbCommand CreateDbCommand(IDbConnection dbCnx, CommandDefinition command) {
-            AConnection cnx = (AConnection)dbCnx;
-            ATransaction trans = (ATransaction)command.Transaction;
-            ACommand cmd = new ACommand(command.CommandText, cnx, trans);
+            NpgsqlConnection cnx = (NpgsqlConnection)dbCnx;
+            NpgsqlTransaction trans = (NpgsqlTransaction)command.Transaction;
+            NpgsqlCommand cmd = new NpgsqlCommand(command.CommandText, cnx, trans);
             // A null timeout or command type falls back to the worker default and plain text.
             cmd.CommandTimeout = command.CommandTimeout ?? DefaultTimeOut;
             cmd.CommandType = command.CommandType ?? CommandType.Text;
@@ -139,7 +135,7 @@ namespace GallaTor.Data.PostgreSql {
                         object propValue = prop.GetValue(command.Parameters);
                         // Null values go as DBNull because Npgsql does not treat a null parameter
                         // value as SQL NULL.
-                        cmd.Parameters.Add(new AParameter($"@{prop.Name}", propValue ?? DBNull.Value));
+                        cmd.Parameters.Add(new NpgsqlParameter($"@{prop.Name}", propValue ?? DBNull.Value));
                     }
                 }
             }
@@ -147,18 +143,18 @@ namespace GallaTor.Data.PostgreSql {
         }
 
         protected override void OnConnectionValidationFailed(IDbConnection dbCnx, Exception exception) {
-            if(dbCnx is AConnection cnx) {
+            if(dbCnx is NpgsqlConnection cnx) {
                 // Clearing the pool drops other idle connections that may be just as broken, so
                 // the next open starts fresh.
-                AConnection.ClearPool(cnx);
+                NpgsqlConnection.ClearPool(cnx);
                 ResetConnectionState();
                 LogWarning(CB_Data_PostreSql.PostgreSqlDapperWorker_SqlPoolCleared_Warning.ToFormat(exception.HResult, DatabaseName));
             }
         }
 
         protected override Task OnConnectionValidationFailedAsync(IDbConnection dbCnx, Exception exception, CancellationToken cancellationToken) {
-            if(dbCnx is AConnection cnx) {
-                AConnection.ClearPool(cnx);
+            if(dbCnx is NpgsqlConnection cnx) {
+                NpgsqlConnection.ClearPool(cnx);
                 ResetConnectionState();
                 LogWarning(CB_Data_PostreSql.PostgreSqlDapperWorker_SqlPoolCleared_Warning.ToFormat(exception.HResult, DatabaseName));
             }
@@ -168,16 +164,16 @@ namespace GallaTor.Data.PostgreSql {
         protected override void OnConnectionOpenFailed(IDbConnection dbCnx, Exception exception, int attempt, int maxAttempts) {
             // Only Npgsql errors and timeouts clear the pool; a cancellation is the caller
             // stopping, not a broken server, so the pool is kept.
-            if(dbCnx is AConnection cnx && ShouldClearPool(exception)) {
-                AConnection.ClearPool(cnx);
+            if(dbCnx is NpgsqlConnection cnx && ShouldClearPool(exception)) {
+                NpgsqlConnection.ClearPool(cnx);
                 ResetConnectionState();
                 LogWarning(CB_Data_PostreSql.PostgreSqlDapperWorker_SqlPoolClearedWithAttempts_Warning.ToFormat(exception.HResult, DatabaseName, attempt, maxAttempts));
             }
         }
 
         protected override Task OnConnectionOpenFailedAsync(IDbConnection dbCnx, Exception exception, int attempt, int maxAttempts, CancellationToken cancellationToken) {
-            if(dbCnx is AConnection cnx && ShouldClearPool(exception)) {
-                AConnection.ClearPool(cnx);
+            if(dbCnx is NpgsqlConnection cnx && ShouldClearPool(exception)) {
+                NpgsqlConnection.ClearPool(cnx);
                 ResetConnectionState();
                 LogWarning(CB_Data_PostreSql.PostgreSqlDapperWorker_SqlPoolClearedWithAttempts_Warning.ToFormat(exception.HResult, DatabaseName, attempt, maxAttempts));
             }
@@ -203,7 +199,7 @@ namespace GallaTor.Data.PostgreSql {
         /// </summary>
         private static bool ShouldClearPool(Exception exception) {
             return exception switch {
-                AException => true,
+                NpgsqlException => true,
                 TimeoutException => true,
                 OperationCanceledException => false,
                 _ => false
