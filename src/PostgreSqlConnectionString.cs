@@ -47,8 +47,8 @@ namespace GallaTor.Data.PostgreSql {
         public static PostgreSqlConnectionString Parse(string cnxString) {
             PostgreSqlDBSettings dBSettings = new PostgreSqlDBSettings();
             string[] sCnxCouples = Regex.Split(cnxString, ";(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
-            for(int i = 0; i <= sCnxCouples.Length - 1; i++) {
-                string[] sCouple = sCnxCouples[i].Split("=".ToCharArray(), 2);
+            for(int i = 0; i < sCnxCouples.Length; i++) {
+                string[] sCouple = sCnxCouples[i].Split('=', 2);
                 if(sCouple.Length < 2) {
                     continue;
                 }
