@@ -21,7 +21,7 @@ namespace GallaTor.Data.PostgreSql {
     /// </summary>
     public abstract class PostgreSqlDapperWorker : DapperDBWorker, IDbDateFormatting {
         /// <summary>
-        /// 60 is passed to the base as a fixed value together with the schema.
+        /// Commands time out after 60 seconds unless they give their own timeout.
         /// </summary>
         protected PostgreSqlDapperWorker(PostgreSqlConnectionString cnx, IServiceProvider serviceProvider, string schema) : base(DatabaseType.PostgreSql, cnx, serviceProvider, 60, schema) { }
 
