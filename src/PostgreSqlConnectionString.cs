@@ -109,7 +109,7 @@ namespace GallaTor.Data.PostgreSql {
         /// own double quotes doubled, so Npgsql and Parse read it whole.
         /// </summary>
         private static string QuoteValue(string sValue) {
-            if(string.IsNullOrEmpty(sValue) || (sValue.IndexOfAny(";\"'".ToCharArray()) < 0 && sValue.Trim() == sValue)) {
+            if(string.IsNullOrEmpty(sValue) || (sValue.IndexOfAny([';', '"', '\'']) < 0 && sValue.Trim() == sValue)) {
                 return sValue;
             }
             return $"\"{sValue.Replace("\"", "\"\"")}\"";
